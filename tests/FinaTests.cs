@@ -143,12 +143,13 @@ namespace ERacunConnector.Tests
             using (var server = new FakeServer().Answer(Answer("GetB2BOutgoingInvoiceStatusAckMsg", StatusNs, statuses))
                 .Answer(Answer("GetB2BOutgoingInvoiceStatusAckMsg", StatusNs, string.Empty)))
             {
-                var connector = Connect(server);
+                var connector = Connect(server, "IncludeDocumentCurrency", "false");
                 var status = await connector.GetInvoiceStatusAsync("7-1-1");
 
                 var message = Sent(server, 0, "http://fina.hr/eracun/b2b/GetB2BOutgoingInvoiceStatus", "9011");
                 Assert.Equal("7-1-1", Value(message, "SupplierInvoiceID"));
                 Assert.Equal(DateTime.UtcNow.Year.ToString(), Value(message, "InvoiceYear"));
+                Assert.Empty(message.Descendants(XName.Get("DocumentCurrencyCode", StatusNs)));
                 Assert.Equal("7-1-1", status.InvoiceNumber);
                 Assert.Equal(InvoiceStatus.Delivered, status.Status);
                 Assert.Equal("40", status.ProviderStatusCode);
@@ -204,10 +205,10 @@ namespace ERacunConnector.Tests
             {
                 var connector = Connect(server, "CopyIndicator", "true");
 
-                await connector.SendInvoiceAsync(new InvoicePayload { InvoiceNumber = "1", PayloadXml = "<Invoice xmlns=\"urn:i\"><ID>1</ID><IssueDate>d</IssueDate></Invoice>" });
+                await connector.SendInvoiceAsync(new InvoicePayload { InvoiceNumber = "1", PayloadXml = "<Invoice xmlns=\"urn:i\" xmlns:cbc=\"urn:c\"><cbc:ID>1</cbc:ID><cbc:IssueDate>d</cbc:IssueDate></Invoice>" });
                 await connector.SendInvoiceAsync(new InvoicePayload { InvoiceNumber = "1", PayloadXml = "<Invoice xmlns=\"urn:i\"><ID>1</ID><CopyIndicator>false</CopyIndicator></Invoice>" });
 
-                Assert.Equal("<Invoice xmlns=\"urn:i\"><ID>1</ID><CopyIndicator>true</CopyIndicator><IssueDate>d</IssueDate></Invoice>", SentPayload(server, 0));
+                Assert.Equal("<Invoice xmlns=\"urn:i\" xmlns:cbc=\"urn:c\"><cbc:ID>1</cbc:ID><cbc:CopyIndicator>true</cbc:CopyIndicator><cbc:IssueDate>d</cbc:IssueDate></Invoice>", SentPayload(server, 0));
                 Assert.Equal("<Invoice xmlns=\"urn:i\"><ID>1</ID><CopyIndicator>true</CopyIndicator></Invoice>", SentPayload(server, 1));
             }
         }

@@ -263,7 +263,7 @@ namespace ERacunConnector.Providers
                             StatusNamespace + "B2BOutgoingInvoiceStatus",
                             new XElement(StatusNamespace + "SupplierInvoiceID", supplierInvoiceId),
                             new XElement(StatusNamespace + "InvoiceYear", invoiceYear),
-                            includeCurrency.HasValue ? new XElement(StatusNamespace + "DocumentCurrencyCode", includeCurrency.Value) : null))));
+                            includeCurrency == true ? new XElement(StatusNamespace + "DocumentCurrencyCode", includeCurrency.Value) : null))));
 
             const string soapAction = "http://fina.hr/eracun/b2b/GetB2BOutgoingInvoiceStatus";
             var responseDocument = XDocument.Parse(await SendSoapRequestAsync(soapAction, payload, cancellationToken).ConfigureAwait(false));
@@ -714,9 +714,9 @@ namespace ERacunConnector.Providers
 
             var idElement = root.Elements().FirstOrDefault(element => string.Equals(element.Name.LocalName, "ID", StringComparison.Ordinal));
             var issueDateElement = root.Elements().FirstOrDefault(element => string.Equals(element.Name.LocalName, "IssueDate", StringComparison.Ordinal));
-            // The new element takes the root's namespace, which places it in the document's
-            // default namespace rather than a prefixed child namespace.
-            var copyIndicatorElement = new XElement(root.Name.Namespace + CopyIndicatorSetting, copyIndicatorValue.Value ? "true" : "false");
+            // The new element takes the namespace of its ID or IssueDate sibling (cbc in UBL), and
+            // the root's namespace only when neither is there.
+            var copyIndicatorElement = new XElement(((idElement ?? issueDateElement)?.Name.Namespace ?? root.Name.Namespace) + CopyIndicatorSetting, copyIndicatorValue.Value ? "true" : "false");
 
             // Placement prefers directly after ID, then directly before IssueDate, and only falls
             // back to appending at the end of the root.

@@ -165,13 +165,15 @@ namespace ERacunConnector.Providers
 
         public async Task<string> PingAsync(CancellationToken cancellationToken = default)
         {
-            var response = await _httpClient.GetAsync("apis/v2/Ping/", cancellationToken).ConfigureAwait(false);
-            var json = await ReadResponseContentAsync(response).ConfigureAwait(false);
-            var result = Deserialize<PingResponse>(json);
+            using (var response = await _httpClient.GetAsync("apis/v2/Ping/", cancellationToken).ConfigureAwait(false))
+            {
+                var json = await ReadResponseContentAsync(response).ConfigureAwait(false);
+                var result = Deserialize<PingResponse>(json);
 
-            // Falls back to the raw body when the response has no Status, so callers still see
-            // something readable.
-            return string.IsNullOrWhiteSpace(result.Status) ? json : result.Status!;
+                // Falls back to the raw body when the response is empty or has no Status, so
+                // callers still see something readable.
+                return result == null || string.IsNullOrWhiteSpace(result.Status) ? json : result.Status!;
+            }
         }
 
         /// <summary>
