@@ -207,14 +207,13 @@ namespace ERacunConnector.Providers
                     throw new InvalidOperationException("ePoslovanje document response did not include XML payload.");
                 }
 
-                var payloadXml = getResponseResult.Document;
                 results.Add(new ReceivedInvoice
                 {
                     ElectronicId = document.Id.ToString(CultureInfo.InvariantCulture),
                     InvoiceNumber = document.DocumentId ?? string.Empty,
                     ReceivedAt = ParseDate(document.InsertedOn) ?? DateTime.UtcNow,
                     SenderName = document.SupplierPartyName ?? string.Empty,
-                    PayloadXml = payloadXml
+                    PayloadXml = getResponseResult.Document
                 });
             }
 
@@ -245,8 +244,6 @@ namespace ERacunConnector.Providers
                 throw new InvalidOperationException("ePoslovanje document response did not include XML payload.");
             }
 
-            var payloadXml = getResponseResult.Document;
-
             return new List<ReceivedInvoice>
             {
                 new ReceivedInvoice
@@ -255,7 +252,7 @@ namespace ERacunConnector.Providers
                     InvoiceNumber = document.DocumentId ?? string.Empty,
                     ReceivedAt = ParseDate(document.InsertedOn) ?? DateTime.UtcNow,
                     SenderName = document.SupplierPartyName ?? string.Empty,
-                    PayloadXml = payloadXml
+                    PayloadXml = getResponseResult.Document
                 }
             };
         }

@@ -73,7 +73,7 @@ namespace ERacunConnector.Providers
 
             _options = options;
 
-            var clientHandler = new System.Net.Http.WebRequestHandler
+            var clientHandler = new WebRequestHandler
             {
                 ClientCertificateOptions = ClientCertificateOption.Manual
             };
@@ -331,9 +331,7 @@ namespace ERacunConnector.Providers
             var responseDocument = XDocument.Parse(responseXml);
             EnsureAccepted(responseDocument);
 
-            var received = ExtractIncomingInvoices(responseDocument);
-
-            return received;
+            return ExtractIncomingInvoices(responseDocument);
         }
 
         private async Task<string> PingInternalAsync(CancellationToken cancellationToken)
